@@ -134,7 +134,7 @@ namespace BeamOp
     /// Managed side of a single stream: it forwards native video and audio events, frames and
     /// statistics to the abstract handlers below.
     /// </summary>
-    public abstract class BeamOpStreamWrapper : IDisposable
+    public abstract partial class BeamOpStreamWrapper : IDisposable
     {
         public ManagedClientInfo ClientInfo;
         unsafe BOPStreamListener* pCallback;
@@ -152,6 +152,13 @@ namespace BeamOp
 
         private void ReleaseResources()
         {
+            unsafe
+            {
+                NativeMethods.ReleaseStream(pUnmanagedBOStream);
+                pUnmanagedBOStream = null;
+                BeamOpStreamProxy.Release(pCallback);
+                pCallback = null;
+            }
         }
 
         public void CallonStreamHandleVideoConfigChanged(_VideoCodec aCodec, int aWidth, int aHeight, int aRotation)
