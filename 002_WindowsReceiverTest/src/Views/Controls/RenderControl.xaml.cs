@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using Windows_Receiver_Test.Model;
 using Windows_Receiver_Test.ViewModel;
-using static Windows_Receiver_Test.Model.BeamOp;
 using static Windows_Receiver_Test.Model.NotificationMessage;
 using static Windows_Receiver_Test.ViewModel.MainWindowViewModel;
 

@@ -1,0 +1,9 @@
+namespace Windows_Receiver_Test.Model
+{
+    public enum ButtonStatus
+    {
+        Disable,
+        Confirm,
+        Busy
+    }
+}

@@ -1,0 +1,9 @@
+namespace Windows_Receiver_Test.Model
+{
+    public enum FocusColor
+    {
+        Blue,
+        Green,
+        Orange
+    }
+}

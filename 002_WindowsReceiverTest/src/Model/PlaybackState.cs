@@ -1,0 +1,8 @@
+namespace Windows_Receiver_Test.Model
+{
+    public enum PlaybackState
+    {
+        Play,
+        Stop
+    }
+}
