@@ -42,7 +42,6 @@ namespace Windows_Receiver_Test
                 var renderControlViewModel = new RenderControlViewModel();
                 renderControlViewModel.Initialize(clientID, stream);
                 var tile = new RenderControl(renderControlViewModel);
-                tile.SizeChanged += (sender, e) => renderControlViewModel.OnChangeSize(e.NewSize.Width, e.NewSize.Height);
                 tiles[clientID] = tile;
                 gridTiles.Children.Add(tile);
                 ShowTiles();

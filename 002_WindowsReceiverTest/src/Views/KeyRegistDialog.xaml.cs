@@ -68,9 +68,26 @@ namespace Windows_Receiver_Test.Views
                 case "CancelCommand":
                     DialogResult = false;
                     break;
+                case "IsFocused":
+                    // Cleared again once the box has the focus, so that the next clear turns it
+                    // true once more.
+                    if (keyRegistDialogViewModel.IsFocused)
+                    {
+                        edtKeyInput.Focus();
+                        keyRegistDialogViewModel.IsFocused = false;
+                    }
+                    break;
                 default:
                     break;
             }
+        }
+
+        /// <summary>
+        /// The box's line count drives its height and the dialog's.
+        /// </summary>
+        private void edtKeyInput_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            keyRegistDialogViewModel.TextBoxLineCount = edtKeyInput.LineCount;
         }
 
         private void KeyRegistDialog_Loaded(object sender, RoutedEventArgs e)

@@ -434,9 +434,8 @@ namespace Windows_Receiver_Test.Views
 
                 System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex("[^0-9]");
                 // The regex matches any character that is not 0-9, so a paste with any other
-                // character changes nothing. An empty string passes this check and then fails at
-                // ElementAt(0).
-                if (r.IsMatch(LoginCode))
+                // character changes nothing, and so does an empty paste.
+                if (r.IsMatch(LoginCode) || LoginCode.Length == 0)
                 {
                    return; //control will not be updated if non number value were found
                 }

@@ -187,5 +187,50 @@ namespace Windows_Receiver_Test.Views.Controls
         private void UserControl_MouseLeave(object sender, MouseEventArgs e)
         {
         }
+
+        private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            this.renderControlViewModel.OnChangeSize(e.NewSize.Width, e.NewSize.Height);
+        }
+
+        /// <summary>
+        /// The cursor's scale and offsets follow the view model that the control shows.
+        /// </summary>
+        private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (e.OldValue is RenderControlViewModel oldViewModel)
+                oldViewModel.PropertyChanged -= RenderControlViewModel_PropertyChanged;
+            if (e.NewValue is RenderControlViewModel newViewModel)
+                newViewModel.PropertyChanged += RenderControlViewModel_PropertyChanged;
+        }
+
+        private void RenderControlViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            switch (e.PropertyName)
+            {
+                case "ImageWidth":
+                case "ImageHeight":
+                case "ImageViewWidth":
+                case "ImageViewHeight":
+                    UpdateCursorScale((RenderControlViewModel)sender);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The frame is shown in ImageViewWidth by ImageViewHeight at its own aspect and centred,
+        /// so a frame pixel is shown Scale wide and the picture starts Offset frame widths (or
+        /// heights) from the Image's corner. Example: a 1920 by 1080 frame in 960 by 960 gives
+        /// scale 0.5, OffsetX 0 and OffsetY (960 - 540) / 2 / 540.
+        /// </summary>
+        private static void UpdateCursorScale(RenderControlViewModel viewModel)
+        {
+            if (viewModel.ImageWidth <= 0 || viewModel.ImageHeight <= 0) return;
+            double scale = Math.Min(viewModel.ImageViewWidth / viewModel.ImageWidth, viewModel.ImageViewHeight / viewModel.ImageHeight);
+            viewModel.ScaleX = scale;
+            viewModel.ScaleY = scale;
+            viewModel.OffsetX = (viewModel.ImageViewWidth - viewModel.ImageWidth * scale) / 2 / (viewModel.ImageWidth * scale);
+            viewModel.OffsetY = (viewModel.ImageViewHeight - viewModel.ImageHeight * scale) / 2 / (viewModel.ImageHeight * scale);
+        }
     }
 }
