@@ -52,12 +52,11 @@ namespace Windows_Receiver_Test.Model
 
 
         /// <summary>
-        /// Hash codes stay reference based while Equals is value based, so two equal records
-        /// usually hash differently and are not found as equal in hashed collections.
+        /// Hashes the same two fields that Equals compares, so equal records hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(this.PropertyName, this.PropertyValue);
         }
 
     }

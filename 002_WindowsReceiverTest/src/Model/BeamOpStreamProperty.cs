@@ -67,11 +67,11 @@ namespace Windows_Receiver_Test.Model
         public UInt32 Size { get; set; }
 
         /// <summary>
-        /// Reference-based hash, which does not match Equals.
+        /// Hashes the same two fields that Equals compares, so equal records hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(this.PropertyName, this.PropertyValue);
         }
 
     }

@@ -12,16 +12,17 @@ namespace Windows_Receiver_Test.Model
         {
         }
         /// <summary>
-        /// Frame 1 is the caller, so this returns "[Class::Method]" of whoever called it; any
-        /// reflection failure yields an empty string.
+        /// Frame 1 is the caller, so by default this returns "[Class::Method]" of whoever called
+        /// it; a logger passes a deeper frame to name its own caller. Any reflection failure
+        /// yields an empty string.
         /// </summary>
-        public static String __Function()
+        public static String __Function(int frame = 1)
         {
             try
             {
                 StackTrace st = new StackTrace();
-                String sClassName = st.GetFrame(1).GetMethod().ReflectedType.Name;
-                String sFunc = st.GetFrame(1).GetMethod().Name;
+                String sClassName = st.GetFrame(frame).GetMethod().ReflectedType.Name;
+                String sFunc = st.GetFrame(frame).GetMethod().Name;
 
                 return String.Format("[{0}::{1}]", sClassName, sFunc);
             }
@@ -33,9 +34,8 @@ namespace Windows_Receiver_Test.Model
 
         public void LogConsole(String sNote, String msg)
         {
-            // __Function runs from inside LogConsole, so it reports LogConsole itself, not the
-            // original caller.
-            Console.WriteLine(GetTimeStamp() + "\t[" + __Function() + "][" + sNote + "]" + msg);
+            // Frame 2 skips LogConsole itself, so the tag names the original caller.
+            Console.WriteLine(GetTimeStamp() + "\t[" + __Function(2) + "][" + sNote + "]" + msg);
         }
 
         public void LogConsole(string sClass, string sFun, String msg)

@@ -691,10 +691,13 @@ namespace Windows_Receiver_Test.ViewModel
                             }
 
                             // A frame whose byte count differs from stride times height would
-                            // overrun or underfill the bitmap. The rebuild is started and the
-                            // frame is discarded.
+                            // overrun or underfill the bitmap. The size is taken from the stream,
+                            // the bitmap is rebuilt at it, and the frame is discarded.
                             if (tmp.DataSize != (ImageStride * ImageHeight))
                             {
+                                ImageWidth = mybeamopstream.mVideoWidth;
+                                ImageHeight = mybeamopstream.mVideoHeight;
+                                AspectRatio = (double)ImageHeight / (double)ImageWidth;
                                 this.IsBufferSizeChanged = true;
                                 return;
                             }

@@ -38,9 +38,10 @@ namespace Windows_Receiver_Test.Views
         private void ResetDialogTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Elapsed runs on a thread-pool thread, and the window may only be touched on the UI
-            // thread.
+            // thread. A dialog the user has already closed is left alone.
             Application.Current.Dispatcher.Invoke(() =>
             {
+                if (!IsVisible) return;
                 DialogResult = keyRegistDialogViewModel.RegistStatus == RegistKeyStatus.ServerKeySuccess;
                 Close();
             });
