@@ -155,6 +155,20 @@ namespace WindowsReceiverTest.Tests
     public unsafe class BeamOpStreamWrapperTests
     {
         [Fact]
+        public void DisposingAStreamReleasesItInTheSdk()
+        {
+            using var server = new RecordingServer();
+            var stream = new RecordingStream();
+
+            server.StartStream(1);
+            stream.Dispose();
+            server.StartStream(1);
+
+            Assert.Equal(2u, server.Calls[0][2]);
+            Assert.Equal(0u, server.Calls[1][2]);
+        }
+
+        [Fact]
         public void NullVideoFrameIsDroppedAndAPointerHandedOn()
         {
             using var stream = new RecordingStream();
