@@ -3,11 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 using Windows_Receiver_Test.Model;
 using Windows_Receiver_Test.ViewModel;
 using Xunit;
 using static BOP;
+using NotificationMessage = Windows_Receiver_Test.Model.NotificationMessage;
 
 namespace WindowsReceiverTest.Tests
 {
@@ -135,7 +136,7 @@ namespace WindowsReceiverTest.Tests
             {
                 if (message.MsgName.StartsWith("KeyRegist"))
                     replies.Add((message.MsgName, ((GCHandle)message.MsgContent).Target as string));
-            });
+            }, keepTargetAlive: true);
 
             Send("AG{\"data\":\"k\"}", "CallonEncrypt");
             Send(replies[0].Item2, "CallonDecrypt");

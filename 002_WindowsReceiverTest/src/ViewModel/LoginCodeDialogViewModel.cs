@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 using System.Windows;
 using System.Reflection;
 using static Windows_Receiver_Test.Model.NotificationMessage;

@@ -5,9 +5,10 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using BeamOp;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 using Windows_Receiver_Test.Model;
 using static Windows_Receiver_Test.Model.NotificationMessage;
+using NotificationMessage = Windows_Receiver_Test.Model.NotificationMessage;
 
 namespace Windows_Receiver_Test.ViewModel
 {

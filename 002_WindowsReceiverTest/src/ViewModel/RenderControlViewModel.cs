@@ -8,9 +8,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using BeamOp;
-using MVVMLight.Messaging;
+using GalaSoft.MvvmLight.Messaging;
 using Windows_Receiver_Test.Model;
 using static Windows_Receiver_Test.Model.NotificationMessage;
+using NotificationMessage = Windows_Receiver_Test.Model.NotificationMessage;
 
 namespace Windows_Receiver_Test.ViewModel
 {
@@ -1198,8 +1199,8 @@ namespace Windows_Receiver_Test.ViewModel
             IsDebug = (files.Length != 0) ? true : false;
 
 
-            // The messenger registration is never removed in the shown code, so the messenger
-            // keeps a reference to this instance.
+            // The registration is never removed; the messenger holds this instance weakly and
+            // delivers to it until it is collected.
             Messenger.Default.Register<NotificationMessage>(this, HandleMessage);
         }
         #endregion

@@ -28,8 +28,8 @@ namespace Windows_Receiver_Test.ViewModel
             IsBottom = false;
 
             // Registration happens in both constructors and is never undone here, so the messenger
-            // keeps delivering to this instance after it leaves the list.
-            MVVMLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
+            // keeps delivering to this instance after it leaves the list, until it is collected.
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
         }
 
         public UserListControlViewModel(String deviceName, bool isBottom = false)
@@ -37,7 +37,7 @@ namespace Windows_Receiver_Test.ViewModel
             DeviceName = deviceName;
             IsBottom = isBottom;
 
-            MVVMLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<Model.NotificationMessage>(this, HandleMessage);
 
         }
 
@@ -288,7 +288,7 @@ namespace Windows_Receiver_Test.ViewModel
                         MsgContent = msg.Pointer
                     };
 
-                    MVVMLight.Messaging.Messenger.Default.Send<Model.NotificationMessage>(message);
+                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send<Model.NotificationMessage>(message);
                 }
             }
             catch (Exception e)

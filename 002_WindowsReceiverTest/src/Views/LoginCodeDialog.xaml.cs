@@ -553,7 +553,7 @@ namespace Windows_Receiver_Test.Views
                         MsgType = msgType,
                         MsgContent = nmodel.Pointer
                     };
-                    MVVMLight.Messaging.Messenger.Default.Send<NotificationMessage>(nm);
+                    GalaSoft.MvvmLight.Messaging.Messenger.Default.Send<NotificationMessage>(nm);
                  }
 
             }
