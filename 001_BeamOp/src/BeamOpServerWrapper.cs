@@ -19,29 +19,29 @@ namespace BeamOp
 
         /* listener */
         /* handle connection */
-        public int CallonServerHandleConnectionConnected(string A_0)
+        public int CallonServerHandleConnectionConnected(string json)
         {
-            return OnServerHandleConnectionConnected(A_0);
+            return OnServerHandleConnectionConnected(json);
         }
 
-        public int CallonServerHandleConnectionLogin(string A_0)
+        public int CallonServerHandleConnectionLogin(string json)
         {
-            return OnServerHandleConnectionLogin(A_0);
+            return OnServerHandleConnectionLogin(json);
         }
 
-        public int CallonServerHandleConnectionDisconnected(string A_0)
+        public int CallonServerHandleConnectionDisconnected(string json)
         {
-            return OnServerHandleConnectionDisconnected(A_0);
+            return OnServerHandleConnectionDisconnected(json);
         }
 
-        public void CallonServerHandleEncrypt(string A_0, int A_1)
+        public void CallonServerHandleEncrypt(string text, int result)
         {
-            OnServerHandleEncrypt(A_0, A_1);
+            OnServerHandleEncrypt(text, result);
         }
 
-        public void CallonServerHandleDecrypt(string A_0, int A_1)
+        public void CallonServerHandleDecrypt(string text, int result)
         {
-            OnServerHandleDecrypt(A_0, A_1);
+            OnServerHandleDecrypt(text, result);
         }
 
         /* calls into the SDK: each one is answered through the listener */

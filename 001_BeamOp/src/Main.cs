@@ -1,4 +1,3 @@
-using BeamOp;
 using System;
 using System.Runtime.InteropServices;
 using static BOP;
@@ -22,17 +21,17 @@ namespace BeamOp
 
         /* listener */
         /* handle connection */
-        public int CallonServerHandleStreamStarted(uint A_0, uint A_1, _StreamType A_2)
+        public int CallonServerHandleStreamStarted(uint clientID, uint streamID, _StreamType streamType)
         {
             // Only the two known stream types reach the handler; any other value returns 0 without
             // calling it.
-            if (A_2 == _StreamType.eStreamType_Out)
+            if (streamType == _StreamType.eStreamType_Out)
             {
-                return OnServerHandleStreamStarted(A_0, A_1, ManagedStreamType.eStreamType_Out);
+                return OnServerHandleStreamStarted(clientID, streamID, ManagedStreamType.eStreamType_Out);
             }
-            else if (A_2 == _StreamType.eStreamType_In)
+            else if (streamType == _StreamType.eStreamType_In)
             {
-                return OnServerHandleStreamStarted(A_0, A_1, ManagedStreamType.eStreamType_In);
+                return OnServerHandleStreamStarted(clientID, streamID, ManagedStreamType.eStreamType_In);
             }
             return 0;
         }
@@ -40,83 +39,83 @@ namespace BeamOp
         /// <summary>
         /// Each listener entry returns the handler's int unchanged to its caller.
         /// </summary>
-        public int CallonServerHandleStreamPaused(uint A_0)
+        public int CallonServerHandleStreamPaused(uint clientID)
         {
-            return OnServerHandleStreamPaused(A_0);
+            return OnServerHandleStreamPaused(clientID);
         }
 
-        public int CallonServerHandleStreamResumed(uint A_0)
+        public int CallonServerHandleStreamResumed(uint clientID)
         {
-            return OnServerHandleStreamResumed(A_0);
+            return OnServerHandleStreamResumed(clientID);
         }
 
-        public int CallonServerHandleStreamStopped(uint A_0, uint A_1)
+        public int CallonServerHandleStreamStopped(uint clientID, uint streamID)
         {
-            return OnServerHandleStreamStopped(A_0, A_1);
+            return OnServerHandleStreamStopped(clientID, streamID);
         }
 
-        public int CallonServerHandleStreamClosed(uint A_0, uint A_1)
+        public int CallonServerHandleStreamClosed(uint clientID, uint streamID)
         {
-            return OnServerHandleStreamClosed(A_0, A_1);
+            return OnServerHandleStreamClosed(clientID, streamID);
         }
 
-        public int CallonServerHandleStreamOpened(uint A_0, uint A_1, _StreamType A_2)
+        public int CallonServerHandleStreamOpened(uint clientID, uint streamID, _StreamType streamType)
         {
             // The same mapping as for stream start, with In tested first; unknown types return 0.
-            if (A_2 == _StreamType.eStreamType_In)
+            if (streamType == _StreamType.eStreamType_In)
             {
-                return OnServerHandleStreamOpened(A_0, A_1, ManagedStreamType.eStreamType_In);
+                return OnServerHandleStreamOpened(clientID, streamID, ManagedStreamType.eStreamType_In);
             }
-            else if (A_2 == _StreamType.eStreamType_Out)
+            else if (streamType == _StreamType.eStreamType_Out)
             {
-                return OnServerHandleStreamOpened(A_0, A_1, ManagedStreamType.eStreamType_Out);
+                return OnServerHandleStreamOpened(clientID, streamID, ManagedStreamType.eStreamType_Out);
             }
             return 0;
         }
 
-        public int CallonServerHandleStreamMuted(uint A_0)
+        public int CallonServerHandleStreamMuted(uint clientID)
         {
-            return OnServerHandleStreamMuted(A_0);
+            return OnServerHandleStreamMuted(clientID);
         }
 
-        public int CallonServerHandleStreamUnmuted(uint A_0)
+        public int CallonServerHandleStreamUnmuted(uint clientID)
         {
-            return OnServerHandleStreamUnmuted(A_0);
+            return OnServerHandleStreamUnmuted(clientID);
         }
 
         /// <summary>
         /// Unlike the other entries, errors return nothing to the caller.
         /// </summary>
-        public void CallonServerHandleError(uint A_0)
+        public void CallonServerHandleError(uint errorCode)
         {
-            OnServerHandleError(A_0);
+            OnServerHandleError(errorCode);
         }
 
         /* handle connection */
-        protected abstract int OnServerHandleConnectionConnected(string A_0);
-        protected abstract int OnServerHandleConnectionLogin(string A_0);
-        protected abstract int OnServerHandleConnectionDisconnected(string A_0);
+        protected abstract int OnServerHandleConnectionConnected(string json);
+        protected abstract int OnServerHandleConnectionLogin(string json);
+        protected abstract int OnServerHandleConnectionDisconnected(string json);
 
         /* listener */
-        protected abstract int OnServerHandleStreamStarted(uint A_0, uint A_1, ManagedStreamType A_2);
-        protected abstract int OnServerHandleStreamPaused(uint A_0);
-        protected abstract int OnServerHandleStreamResumed(uint A_0);
-        protected abstract int OnServerHandleStreamStopped(uint A_0, uint A_1);
-        protected abstract int OnServerHandleStreamClosed(uint A_0, uint A_1);
-        protected abstract int OnServerHandleStreamOpened(uint A_0, uint A_1, ManagedStreamType A_2);
-        protected abstract int OnServerHandleStreamMuted(uint A_0);
-        protected abstract int OnServerHandleStreamUnmuted(uint A_0);
-        protected abstract void OnServerHandleError(uint A_0);
-        protected abstract void OnServerHandleEncrypt(string A_0, int A_1);
-        protected abstract void OnServerHandleDecrypt(string A_0, int A_1);
+        protected abstract int OnServerHandleStreamStarted(uint clientID, uint streamID, ManagedStreamType streamType);
+        protected abstract int OnServerHandleStreamPaused(uint clientID);
+        protected abstract int OnServerHandleStreamResumed(uint clientID);
+        protected abstract int OnServerHandleStreamStopped(uint clientID, uint streamID);
+        protected abstract int OnServerHandleStreamClosed(uint clientID, uint streamID);
+        protected abstract int OnServerHandleStreamOpened(uint clientID, uint streamID, ManagedStreamType streamType);
+        protected abstract int OnServerHandleStreamMuted(uint clientID);
+        protected abstract int OnServerHandleStreamUnmuted(uint clientID);
+        protected abstract void OnServerHandleError(uint errorCode);
+        protected abstract void OnServerHandleEncrypt(string text, int result);
+        protected abstract void OnServerHandleDecrypt(string text, int result);
 
         /// <summary>
         /// Resources are released only when called with true, as Dispose() does; false does
         /// nothing.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 ReleaseResources();
             }
@@ -144,10 +143,10 @@ namespace BeamOp
         /// Same order as the server: the proxy is created first and handed to CreateStream together
         /// with both arguments.
         /// </summary>
-        public unsafe BeamOpStreamWrapper(UInt32 A_0, UInt32 A_1)
+        public unsafe BeamOpStreamWrapper(UInt32 clientID, UInt32 streamID)
         {
             pCallback = BeamOpStreamProxy.NewInstance(this);
-            pUnmanagedBOStream = NativeMethods.CreateStream(pCallback, A_0, A_1);
+            pUnmanagedBOStream = NativeMethods.CreateStream(pCallback, clientID, streamID);
         }
 
         private void ReleaseResources()
@@ -164,7 +163,7 @@ namespace BeamOp
         public void CallonStreamHandleVideoConfigChanged(_VideoCodec aCodec, int aWidth, int aHeight, int aRotation)
         {
             // The codec reaches the handler as its int value, not as the native enum.
-            OnStreamServiceHandleVideoConfigChanged((int)aCodec, aWidth, aHeight, (int)aRotation);
+            OnStreamServiceHandleVideoConfigChanged((int)aCodec, aWidth, aHeight, aRotation);
         }
 
         public void CallonStreamHandleVideoSizeChanged(int aWidth, int aHeight, int aRotation)
@@ -185,12 +184,11 @@ namespace BeamOp
         /// The frame is handed on as a raw pointer with no copy, unlike audio. A null buffer drops
         /// the frame, so the handler is never called with a null pointer.
         /// </summary>
-        public unsafe void CallonStreamHandleVideoData(UInt64 aTimestamp, [MarshalAs(UnmanagedType.U1)] Boolean aKeyFrame, byte* aData, int aDataSize)
+        public unsafe void CallonStreamHandleVideoData(UInt64 aTimestamp, Boolean aKeyFrame, byte* aData, int aDataSize)
         {
             if (aData != null)
             {
-                  IntPtr ptr = (IntPtr)aData;
-                  OnStreamServiceHandleVideoDataPtr(aTimestamp, aKeyFrame, ptr, aDataSize);
+                OnStreamServiceHandleVideoDataPtr(aTimestamp, aKeyFrame, (IntPtr)aData, aDataSize);
             }
         }
 
@@ -239,24 +237,24 @@ namespace BeamOp
         /// <summary>
         /// Arguments map in order to received count, decoded count and size.
         /// </summary>
-        public void CallonStreamHandleVideoInfo(UInt32 A_0, UInt32 A_1, UInt32 A_2)
+        public void CallonStreamHandleVideoInfo(UInt32 aNumOfReceived, UInt32 aNumOfDecode, UInt32 aSize)
         {
-            OnStreamServiceHandleVideoInfor(A_0, A_1, A_2);
+            OnStreamServiceHandleVideoInfor(aNumOfReceived, aNumOfDecode, aSize);
         }
 
         /// <summary>
         /// Arguments map in order to received count and size.
         /// </summary>
-        public void CallonStreamHandleAudioInfo(UInt32 A_0, UInt32 A_1)
+        public void CallonStreamHandleAudioInfo(UInt32 aNumOfReceived, UInt32 aSize)
         {
-            OnStreamServiceHandleAudioInfor(A_0, A_1);
+            OnStreamServiceHandleAudioInfor(aNumOfReceived, aSize);
         }
 
         protected abstract void OnStreamServiceHandleVideoConfigChanged(int aCodec, int aWidth, int aHeight, int aRotation);
         protected abstract void OnStreamServiceHandleVideoSizeChanged(int aWidth, int aHeight, int aRotation);
         protected abstract void OnStreamServiceHandleVideoSizeChanged(int aWidth, int aHeight);
-        protected abstract void OnStreamServiceHandleVideoData(UInt64 aTimestamp, [MarshalAs(UnmanagedType.U1)] Boolean aKeyFrame, byte[] aData, int aDataSize);
-        protected abstract void OnStreamServiceHandleVideoDataPtr(UInt64 aTimestamp, [MarshalAs(UnmanagedType.U1)] Boolean aKeyFrame, IntPtr pDst, int aDataSize);
+        protected abstract void OnStreamServiceHandleVideoData(UInt64 aTimestamp, Boolean aKeyFrame, byte[] aData, int aDataSize);
+        protected abstract void OnStreamServiceHandleVideoDataPtr(UInt64 aTimestamp, Boolean aKeyFrame, IntPtr pDst, int aDataSize);
         protected abstract void OnStreamServiceHandleVideoDataEnded();
         protected abstract void OnStreamServiceHandleVideoDataTimeout();
         protected abstract void OnStreamServiceHandleVideoDataError(int aErrorCode);
@@ -275,9 +273,9 @@ namespace BeamOp
         /// <summary>
         /// Released only on true, as in the server wrapper.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 ReleaseResources();
             }

@@ -23,20 +23,20 @@ namespace WindowsReceiverTest.Tests
             return Result;
         }
 
-        protected override int OnServerHandleConnectionConnected(string A_0) => Record("Connected", A_0);
-        protected override int OnServerHandleConnectionLogin(string A_0) => Record("Login", A_0);
-        protected override int OnServerHandleConnectionDisconnected(string A_0) => Record("Disconnected", A_0);
-        protected override int OnServerHandleStreamStarted(uint A_0, uint A_1, ManagedStreamType A_2) => Record("Started", A_0, A_1, A_2);
-        protected override int OnServerHandleStreamPaused(uint A_0) => Record("Paused", A_0);
-        protected override int OnServerHandleStreamResumed(uint A_0) => Record("Resumed", A_0);
-        protected override int OnServerHandleStreamStopped(uint A_0, uint A_1) => Record("Stopped", A_0, A_1);
-        protected override int OnServerHandleStreamClosed(uint A_0, uint A_1) => Record("Closed", A_0, A_1);
-        protected override int OnServerHandleStreamOpened(uint A_0, uint A_1, ManagedStreamType A_2) => Record("Opened", A_0, A_1, A_2);
-        protected override int OnServerHandleStreamMuted(uint A_0) => Record("Muted", A_0);
-        protected override int OnServerHandleStreamUnmuted(uint A_0) => Record("Unmuted", A_0);
-        protected override void OnServerHandleError(uint A_0) => Record("Error", A_0);
-        protected override void OnServerHandleEncrypt(string A_0, int A_1) => Record("Encrypt", A_0, A_1);
-        protected override void OnServerHandleDecrypt(string A_0, int A_1) => Record("Decrypt", A_0, A_1);
+        protected override int OnServerHandleConnectionConnected(string json) => Record("Connected", json);
+        protected override int OnServerHandleConnectionLogin(string json) => Record("Login", json);
+        protected override int OnServerHandleConnectionDisconnected(string json) => Record("Disconnected", json);
+        protected override int OnServerHandleStreamStarted(uint clientID, uint streamID, ManagedStreamType streamType) => Record("Started", clientID, streamID, streamType);
+        protected override int OnServerHandleStreamPaused(uint clientID) => Record("Paused", clientID);
+        protected override int OnServerHandleStreamResumed(uint clientID) => Record("Resumed", clientID);
+        protected override int OnServerHandleStreamStopped(uint clientID, uint streamID) => Record("Stopped", clientID, streamID);
+        protected override int OnServerHandleStreamClosed(uint clientID, uint streamID) => Record("Closed", clientID, streamID);
+        protected override int OnServerHandleStreamOpened(uint clientID, uint streamID, ManagedStreamType streamType) => Record("Opened", clientID, streamID, streamType);
+        protected override int OnServerHandleStreamMuted(uint clientID) => Record("Muted", clientID);
+        protected override int OnServerHandleStreamUnmuted(uint clientID) => Record("Unmuted", clientID);
+        protected override void OnServerHandleError(uint errorCode) => Record("Error", errorCode);
+        protected override void OnServerHandleEncrypt(string text, int result) => Record("Encrypt", text, result);
+        protected override void OnServerHandleDecrypt(string text, int result) => Record("Decrypt", text, result);
     }
 
     class RecordingStream : BeamOpStreamWrapper

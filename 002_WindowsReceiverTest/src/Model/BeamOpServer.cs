@@ -42,77 +42,77 @@ namespace Windows_Receiver_Test.Model
             return Notify(property);
         }
 
-        protected override int OnServerHandleConnectionConnected(string A_0)
+        protected override int OnServerHandleConnectionConnected(string json)
         {
-            return NotifyConnection(nameof(OnServerHandleConnectionConnected), A_0);
+            return NotifyConnection(nameof(OnServerHandleConnectionConnected), json);
         }
 
-        protected override int OnServerHandleConnectionLogin(string A_0)
+        protected override int OnServerHandleConnectionLogin(string json)
         {
-            return NotifyConnection(nameof(OnServerHandleConnectionLogin), A_0);
+            return NotifyConnection(nameof(OnServerHandleConnectionLogin), json);
         }
 
-        protected override int OnServerHandleConnectionDisconnected(string A_0)
+        protected override int OnServerHandleConnectionDisconnected(string json)
         {
-            return NotifyConnection(nameof(OnServerHandleConnectionDisconnected), A_0);
+            return NotifyConnection(nameof(OnServerHandleConnectionDisconnected), json);
         }
 
-        protected override int OnServerHandleStreamStarted(uint A_0, uint A_1, ManagedStreamType A_2)
+        protected override int OnServerHandleStreamStarted(uint clientID, uint streamID, ManagedStreamType streamType)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamStarted), ClientID = A_0, StreamID = A_1, StreamType = A_2 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamStarted), ClientID = clientID, StreamID = streamID, StreamType = streamType });
         }
 
-        protected override int OnServerHandleStreamPaused(uint A_0)
+        protected override int OnServerHandleStreamPaused(uint clientID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamPaused), ClientID = A_0 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamPaused), ClientID = clientID });
         }
 
-        protected override int OnServerHandleStreamResumed(uint A_0)
+        protected override int OnServerHandleStreamResumed(uint clientID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamResumed), ClientID = A_0 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamResumed), ClientID = clientID });
         }
 
-        protected override int OnServerHandleStreamStopped(uint A_0, uint A_1)
+        protected override int OnServerHandleStreamStopped(uint clientID, uint streamID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamStopped), ClientID = A_0, StreamID = A_1 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamStopped), ClientID = clientID, StreamID = streamID });
         }
 
-        protected override int OnServerHandleStreamClosed(uint A_0, uint A_1)
+        protected override int OnServerHandleStreamClosed(uint clientID, uint streamID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamClosed), ClientID = A_0, StreamID = A_1 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamClosed), ClientID = clientID, StreamID = streamID });
         }
 
-        protected override int OnServerHandleStreamOpened(uint A_0, uint A_1, ManagedStreamType A_2)
+        protected override int OnServerHandleStreamOpened(uint clientID, uint streamID, ManagedStreamType streamType)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamOpened), ClientID = A_0, StreamID = A_1, StreamType = A_2 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamOpened), ClientID = clientID, StreamID = streamID, StreamType = streamType });
         }
 
-        protected override int OnServerHandleStreamMuted(uint A_0)
+        protected override int OnServerHandleStreamMuted(uint clientID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamMuted), ClientID = A_0 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamMuted), ClientID = clientID });
         }
 
-        protected override int OnServerHandleStreamUnmuted(uint A_0)
+        protected override int OnServerHandleStreamUnmuted(uint clientID)
         {
-            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamUnmuted), ClientID = A_0 });
+            return Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleStreamUnmuted), ClientID = clientID });
         }
 
-        protected override void OnServerHandleError(uint A_0)
+        protected override void OnServerHandleError(uint errorCode)
         {
-            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleError), ErrorCode = A_0 });
+            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleError), ErrorCode = errorCode });
         }
 
         /// <summary>
         /// The result text is in PropertyValueString and the SDK's result code in Reason.
         /// </summary>
-        protected override void OnServerHandleEncrypt(string A_0, int A_1)
+        protected override void OnServerHandleEncrypt(string text, int result)
         {
-            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleEncrypt), PropertyValueString = A_0, Reason = A_1 });
+            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleEncrypt), PropertyValueString = text, Reason = result });
         }
 
-        protected override void OnServerHandleDecrypt(string A_0, int A_1)
+        protected override void OnServerHandleDecrypt(string text, int result)
         {
-            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleDecrypt), PropertyValueString = A_0, Reason = A_1 });
+            Notify(new BeamOpProperty { PropertyName = nameof(OnServerHandleDecrypt), PropertyValueString = text, Reason = result });
         }
     }
 }
