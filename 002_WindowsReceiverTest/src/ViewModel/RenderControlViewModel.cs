@@ -359,13 +359,9 @@ namespace Windows_Receiver_Test.ViewModel
                 {
                     _ImageWidth = value;
                     OnPropertyChanged("ImageWidth");
-                    // Both branches give the same result: the stride is always three bytes per
-                    // pixel with no row padding, which matches the Rgb24 bitmaps created below. A
-                    // width of 1920 gives a stride of 5760.
-                    if ((this.ImageWidth % 2) == 1)
-                    {
-                        this.ImageStride = (this.ImageWidth * 3);
-                    }
+                    // The stride is always three bytes per pixel with no row padding, which
+                    // matches the Rgb24 bitmaps created below. A width of 1920 gives a stride of
+                    // 5760.
                     this.ImageStride = (this.ImageWidth * 3);
                 }
             }
@@ -643,15 +639,15 @@ namespace Windows_Receiver_Test.ViewModel
             var sourceValue = sender.GetType().GetProperty(e.PropertyName).GetValue(sender);
             if (e.PropertyName == nameof(BeamOpStream.NotifyBeamOpStreamPropertyChange))
             {
-                var tmp = sourceValue as BeamOpStreamProperty;
+                var property = sourceValue as BeamOpStreamProperty;
                 // A stream may report events for other clients, and only events for this tile's
                 // ClientID are handled.
-                if (tmp.ClientID != this.ClientID) return;
-                switch (tmp.PropertyName)
+                if (property.ClientID != this.ClientID) return;
+                switch (property.PropertyName)
                 {
                     case "OnStreamServiceHandleVideoConfigChanged":
-                        ImageWidth = tmp.Width;
-                        ImageHeight = tmp.Height;
+                        ImageWidth = property.Width;
+                        ImageHeight = property.Height;
                         // Width and height are set before the ratio is computed, so the ratio
                         // reflects the new size. A width of 0 would give infinity or NaN.
                         AspectRatio = (double)ImageHeight / (double)ImageWidth;
@@ -659,8 +655,8 @@ namespace Windows_Receiver_Test.ViewModel
                         CLogger.LogConsole(nameof(RenderControlViewModel), "OnStreamServiceHandleVideoConfigChanged", string.Format("ImageWidth:{0}, ImageHeight:{1}", ImageWidth, ImageHeight));
                         break;
                     case "OnStreamServiceHandleVideoSizeChanged":
-                        ImageWidth = tmp.Width;
-                        ImageHeight = tmp.Height;
+                        ImageWidth = property.Width;
+                        ImageHeight = property.Height;
                         // The mutex keeps the buffer rebuild and ratio update in this branch
                         // together. Only this branch takes it, so other paths are not held back by
                         // it.
@@ -678,7 +674,7 @@ namespace Windows_Receiver_Test.ViewModel
                         if (!IsInitialized) return;
                         if (IsBufferSizeChanged) return;
 
-                        if (tmp.RvBufferPtr != IntPtr.Zero)
+                        if (property.RvBufferPtr != IntPtr.Zero)
                         {
                             this.bUseLogo = false;
                             IncrementCaptureCounter();
@@ -686,7 +682,7 @@ namespace Windows_Receiver_Test.ViewModel
                             // FPS is measured over the interval between key frames: all frames
                             // counted since the previous key frame are divided by the time elapsed
                             // since then.
-                            if (tmp.IsKeyFrame)
+                            if (property.IsKeyFrame)
                             {
                                 this.DtEnd = DateTime.Now;
                             }
@@ -694,7 +690,7 @@ namespace Windows_Receiver_Test.ViewModel
                             // A frame whose byte count differs from stride times height would
                             // overrun or underfill the bitmap. The size is taken from the stream,
                             // the bitmap is rebuilt at it, and the frame is discarded.
-                            if (tmp.DataSize != (ImageStride * ImageHeight))
+                            if (property.DataSize != (ImageStride * ImageHeight))
                             {
                                 ImageWidth = mybeamopstream.mVideoWidth;
                                 ImageHeight = mybeamopstream.mVideoHeight;
@@ -708,8 +704,8 @@ namespace Windows_Receiver_Test.ViewModel
                             // copied.
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                _bitmap?.WritePixels(new Int32Rect(0, 0, ImageWidth, ImageHeight), tmp.RvBufferPtr,
-                                                        tmp.DataSize,
+                                _bitmap?.WritePixels(new Int32Rect(0, 0, ImageWidth, ImageHeight), property.RvBufferPtr,
+                                                        property.DataSize,
                                                         ImageStride);
                             });
                             this.OnPropertyChanged(nameof(ImageSource));
@@ -722,8 +718,8 @@ namespace Windows_Receiver_Test.ViewModel
                         break;
 
                     case "OnStreamServiceHandleVideoInfor":
-                        this.NumOfReceived = tmp.NumOfReceived;
-                        this.NumOfDecode = tmp.NumOfDecode;
+                        this.NumOfReceived = property.NumOfReceived;
+                        this.NumOfDecode = property.NumOfDecode;
                         break;
                     case "OnStreamServiceHandleAudioInfor":
                         break;
@@ -752,7 +748,7 @@ namespace Windows_Receiver_Test.ViewModel
                         break;
                     case "OnStreamServiceHandleHIDMouseEvent":
                         {
-                            ManagedMouseEvent mouse = tmp.PropertyValueMouseEvent;
+                            ManagedMouseEvent mouse = property.PropertyValueMouseEvent;
                             // Position and shape are updated only when the event carries cursor
                             // image bytes, so an event with no shape data leaves the drawn cursor
                             // where it was.
@@ -823,7 +819,7 @@ namespace Windows_Receiver_Test.ViewModel
                     default:
                         // Events with no case of their own are only logged together with their
                         // client ID.
-                        CLogger.LogConsole(nameof(RenderControlViewModel), "OnBeamOpStreamPropertyChanged", string.Format("{0}({1})", tmp.PropertyName, tmp.ClientID));
+                        CLogger.LogConsole(nameof(RenderControlViewModel), "OnBeamOpStreamPropertyChanged", string.Format("{0}({1})", property.PropertyName, property.ClientID));
                         break;
                 }
             }
@@ -957,7 +953,7 @@ namespace Windows_Receiver_Test.ViewModel
         /// </summary>
         public bool Initialize(uint clientID, BeamOpStream beamOpStream)
         {
-            var tmp = true;
+            var result = true;
             try
             {
                 // Clearing IsInitialized first blocks frame handling while the tile is rebound.
@@ -989,10 +985,10 @@ namespace Windows_Receiver_Test.ViewModel
             catch (Exception ex)
             {
                 CLogger.LogConsole(nameof(RenderControlViewModel), nameof(Initialize), "Exception " + ex.Message + "\r\n" + ex.StackTrace);
-                tmp = false;
+                result = false;
             }
 
-            return tmp;
+            return result;
         }
         #endregion
 
@@ -1166,9 +1162,9 @@ namespace Windows_Receiver_Test.ViewModel
                     }
                 case "OnFullScreenChange":
                     {
-                        var tmp = (Tuple<uint, bool>)targets.Target;
+                        var item = (Tuple<uint, bool>)targets.Target;
                         // When another client goes full screen, this tile leaves full screen.
-                        if (tmp.Item1 != ClientID)
+                        if (item.Item1 != ClientID)
                         {
                             this.IsFullScreen = false;
                         }
@@ -1196,7 +1192,7 @@ namespace Windows_Receiver_Test.ViewModel
             var folder = new DirectoryInfo(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName));
             var files = folder.GetFiles("astros.debug");
             // Debug mode is turned on when a file named astros.debug sits next to the executable.
-            IsDebug = (files.Length != 0) ? true : false;
+            IsDebug = files.Length != 0;
 
 
             // The registration is never removed; the messenger holds this instance weakly and

@@ -53,8 +53,6 @@ namespace Windows_Receiver_Test.Views
 
             if (null == targetInfo) return;
 
-            var chagedObj = targetInfo.GetValue(sender);
-
             switch (e.PropertyName)
             {
                 case "RegistStatus":

@@ -72,12 +72,10 @@ namespace Windows_Receiver_Test.Views.Controls
 
         public bool Initialize(RenderControlViewModel viewmodel)
         {
-            bool bresult = true;
-
             renderControlViewModel = viewmodel;
             this.DataContext = renderControlViewModel;
 
-            return bresult;
+            return true;
         }
 
         /// <summary>
@@ -97,9 +95,7 @@ namespace Windows_Receiver_Test.Views.Controls
                 // returns.
                 Application.Current.Dispatcher.Invoke(() => 
                 {
-                    object temp = null;
                     this.DataContext = null;
-                    return temp;
                 });
             }
         }
